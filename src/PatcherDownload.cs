@@ -140,6 +140,7 @@ public class PatcherDownload : MonoBehaviour
                 yield break;
             }
             ClearState();
+            lastStep = ""; // os passos seguintes também rodam ao retomar
         }
 
         // Instala o patch completo na primeira instalação (ou caso o executável não exista / manifest ausente)
@@ -161,6 +162,7 @@ public class PatcherDownload : MonoBehaviour
                 yield break;
             }
             ClearState();
+            lastStep = "";
         }
 
         // Passo 2: Baixa os arquivos do jogo se necessário
@@ -180,6 +182,7 @@ public class PatcherDownload : MonoBehaviour
                 yield break;
             }
             ClearState();
+            lastStep = "";
         }
 
         // Passo 3: Baixa o ZIP de conteúdo se necessário
