@@ -10,7 +10,8 @@ public class PatchRunTests
     public PatchRunTests()
     {
         Assert.StartsWith(Path.GetTempPath(), install); // a scratch home, never a real install
-        Directory.Delete(install, true);
+        if (Directory.Exists(install))
+            Directory.Delete(install, true);
     }
 
     Scene StartAuthorized()
