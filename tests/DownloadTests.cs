@@ -53,12 +53,15 @@ public class DownloadTests
         }
     }
 
+    void InstallFullPatch() =>
+        TestSite.Run(ZipDownloader.DownloadAndExtractZip(install, bar, fileName, percent, speed, "https://update.patcher.example/fullpatch/patch.zip", connection));
+
     [Fact]
     public void ZipInstallsTheFullPatchOnceThenSaysInstalled()
     {
         using (TestSite.Serve(out string site))
         {
-            TestSite.Run(ZipDownloader.DownloadAndExtractZip(install, bar, fileName, percent, speed, "https://update.patcher.example/fullpatch/patch.zip", connection));
+            InstallFullPatch();
             Assert.True(ZipDownloader.LastExtractionResult.Success);
             Assert.True(File.Exists(Path.Combine(install, "x64", "TVSR-Win64-Shipping.exe")));
             Assert.True(File.Exists(Path.Combine(install, "TVSR_CPlusPlus", "Content", "Paks", "pakchunk1-Windows.pak")));
@@ -66,7 +69,7 @@ public class DownloadTests
         }
 
         File.WriteAllText(Path.Combine(install, "manifest.json"), "{}");
-        TestSite.Run(ZipDownloader.DownloadAndExtractZip(install, bar, fileName, percent, speed, "https://update.patcher.example/fullpatch/patch.zip", connection));
+        InstallFullPatch();
         Assert.True(ZipDownloader.LastExtractionResult.Success);
         Assert.Equal("Jogo já instalado.", fileName.text);
     }
@@ -83,12 +86,12 @@ public class DownloadTests
                 archive.CreateEntry("../evil.txt");
                 archive.CreateEntry("ok.txt");
             }
-            TestSite.Run(ZipDownloader.DownloadAndExtractZip(install, bar, fileName, percent, speed, "https://update.patcher.example/fullpatch/patch.zip", connection));
+            InstallFullPatch();
             Assert.True(File.Exists(Path.Combine(install, "ok.txt")));
             Assert.False(File.Exists(Path.Combine(install, "..", "evil.txt")));
 
             File.WriteAllText(zip, "not a zip");
-            TestSite.Run(ZipDownloader.DownloadAndExtractZip(install, bar, fileName, percent, speed, "https://update.patcher.example/fullpatch/patch.zip", connection));
+            InstallFullPatch();
             Assert.False(ZipDownloader.LastExtractionResult.Success);
             Assert.Equal("Arquivo ZIP corrompido.", ZipDownloader.LastExtractionResult.ErrorMessage);
             Assert.False(File.Exists(Path.Combine(install, "patch.zip")));
