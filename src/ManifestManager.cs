@@ -202,7 +202,7 @@ public static class ManifestManager
             ? filePath.Substring(filePathPrefix.Length)
             : filePath;
         // Codifica o caminho relativo para URL
-        string downloadUrl = packsBaseUrl + Uri.EscapeDataString(relativePath);
+        string downloadUrl = packsBaseUrl + Uri.EscapeDataString(relativePath).Replace("%2F", "/");
         Debug.Log("Baixando arquivo de: " + downloadUrl + " para " + localFilePath);
         yield return DownloadFile(downloadUrl, localFilePath, filePath, progressBar, fileNameText, progressPercentText, speedText, currentDownloadedBytes, totalBytesToDownload);
         if (!LastUpdateResult.Success)
@@ -262,7 +262,7 @@ public static class ManifestManager
         {
             request.SetRequestHeader("Accept-Encoding", "identity");
             request.downloadHandler = new DownloadHandlerFile(outputPath);
-            request.timeout = 120;
+            request.timeout = 0;
             var operation = request.SendWebRequest();
             float lastBytes = 0f;
             float lastTime = Time.time;

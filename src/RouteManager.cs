@@ -37,7 +37,7 @@ public class RouteManager : MonoBehaviour
 
     public void Voltar()
     {
-        if (telaAtual != null)
+        if (telaAtual != null && historico.Count > 0)
             telaAtual.SetActive(false);
 
         if (historico.Count > 0)

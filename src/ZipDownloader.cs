@@ -11,7 +11,7 @@ public static class ZipDownloader
 
     public static IEnumerator DownloadFile(string url, string outputPath, string tempPath, string metadataPath, string fileName, Slider progressBar, TMP_Text fileNameText, TMP_Text progressPercentText, TMP_Text speedText, TMP_Text connectionStatusText, System.Action<long> onBytesDownloaded = null)
     {
-        return DownloadFileRobust(url, outputPath, tempPath, metadataPath, fileName, progressBar, fileNameText, progressPercentText, speedText, connectionStatusText);
+        return DownloadFileRobust(url, outputPath, tempPath, metadataPath, fileName, progressBar, fileNameText, progressPercentText, speedText, connectionStatusText, onBytesDownloaded);
     }
 
     public static IEnumerator DownloadAndExtractZip(
@@ -36,6 +36,7 @@ public static class ZipDownloader
 
         SafeDelete(tempPath);
         SafeDelete(zipPath);
+        SafeDelete(sizePath);
 
         yield return DownloadFileRobust(zipUrl, zipPath, tempPath, sizePath, "patch.zip", progressBar, fileNameText, progressPercentText, speedText, connectionStatusText);
 
@@ -67,7 +68,7 @@ public static class ZipDownloader
         SetText(speedText, "");
     }
 
-    private static IEnumerator DownloadFileRobust(string url, string finalPath, string tempPath, string sizePath, string displayName, Slider progressBar, TMP_Text fileNameText, TMP_Text progressPercentText, TMP_Text speedText, TMP_Text connectionStatusText)
+    private static IEnumerator DownloadFileRobust(string url, string finalPath, string tempPath, string sizePath, string displayName, Slider progressBar, TMP_Text fileNameText, TMP_Text progressPercentText, TMP_Text speedText, TMP_Text connectionStatusText, System.Action<long> onBytesDownloaded = null)
     {
         long totalSize = 0;
         if (File.Exists(sizePath))
@@ -114,6 +115,7 @@ public static class ZipDownloader
 
                     if (progressBar) progressBar.value = progress;
                     if (progressPercentText) progressPercentText.text = $"{progress * 100:F1}%";
+                    onBytesDownloaded?.Invoke(current);
 
                     if (Time.time - lastTime > 0.5f)
                     {
@@ -126,6 +128,15 @@ public static class ZipDownloader
                     yield return null;
                 }
 
+                if (www.result == UnityWebRequest.Result.ProtocolError)
+                {
+                    SetText(fileNameText, $"Erro ao baixar {displayName}: {www.error}");
+                    SafeDelete(sizePath); // a próxima tentativa pergunta o tamanho de novo
+                    yield break;
+                }
+
+                if (www.responseCode == 200 && downloaded > 0)
+                    File.WriteAllText(tempPath, ""); // o servidor ignorou o Range e mandou o arquivo inteiro: recomeça do zero
                 downloaded = new FileInfo(tempPath).Length;
 
                 if (downloaded < totalSize)

@@ -33,23 +33,51 @@ public class DownloadTests
         }
     }
 
-    [Fact]
-    public void NexusGuardFinishesAHalfDownloadWithARangeRequest()
+    byte[] LeaveHalfExe(string site, long size)
     {
-        using (TestSite.Serve(out string site))
-        {
-            foreach (string file in Directory.GetFiles(NexusGuard(site, "")).Where(f => !f.EndsWith("NexusGuard.exe")))
-                File.Copy(file, Path.Combine(install, Path.GetFileName(file)));
-            byte[] exe = File.ReadAllBytes(NexusGuard(site, "NexusGuard.exe"));
-            File.WriteAllBytes(Path.Combine(install, "NexusGuard.exe.temp"), Enumerable.Repeat((byte)'X', 1000).ToArray());
-            File.WriteAllText(Path.Combine(install, "NexusGuard.exe.meta"), exe.Length.ToString());
+        foreach (string file in Directory.GetFiles(NexusGuard(site, "")).Where(f => !f.EndsWith("NexusGuard.exe")))
+            File.Copy(file, Path.Combine(install, Path.GetFileName(file)), true);
+        File.Delete(Path.Combine(install, "NexusGuard.exe"));
+        File.WriteAllBytes(Path.Combine(install, "NexusGuard.exe.temp"), Enumerable.Repeat((byte)'X', 1000).ToArray());
+        File.WriteAllText(Path.Combine(install, "NexusGuard.exe.meta"), size.ToString());
+        return File.ReadAllBytes(NexusGuard(site, "NexusGuard.exe"));
+    }
 
+    [Fact]
+    public void NexusGuardFinishesAHalfDownloadWithARangeRequestOrStartsOverWithout()
+    {
+        string site;
+        byte[] exe;
+        using (TestSite.Serve(out site))
+        {
+            exe = LeaveHalfExe(site, new FileInfo(NexusGuard(site, "NexusGuard.exe")).Length);
             TestSite.Run(NexusGuardDownloader.DownloadNexusGuard(install, bar, fileName, percent, speed, connection));
 
             byte[] got = File.ReadAllBytes(Path.Combine(install, "NexusGuard.exe"));
             Assert.Equal(exe.Length, got.Length);
             Assert.All(got.Take(1000), b => Assert.Equal((byte)'X', b));
             Assert.Equal(exe.Skip(1000), got.Skip(1000));
+        }
+
+        LeaveHalfExe(site, exe.Length);
+        using (TestSite.ServeIgnoringRange(exe))
+            TestSite.Run(NexusGuardDownloader.DownloadNexusGuard(install, bar, fileName, percent, speed, connection));
+        Assert.Equal(exe, File.ReadAllBytes(Path.Combine(install, "NexusGuard.exe")));
+    }
+
+    [Fact]
+    public void NexusGuardStopsOnAnHttpErrorAndAsksTheSizeAgainNextTime()
+    {
+        using (TestSite.Serve(out string site))
+        {
+            byte[] exe = LeaveHalfExe(site, 1000000);
+            TestSite.Run(NexusGuardDownloader.DownloadNexusGuard(install, bar, fileName, percent, speed, connection));
+            Assert.False(NexusGuardDownloader.LastDownloadResult.Success);
+            Assert.Equal("Falha ao baixar NexusGuard.exe", fileName.text);
+
+            TestSite.Run(NexusGuardDownloader.DownloadNexusGuard(install, bar, fileName, percent, speed, connection));
+            Assert.True(NexusGuardDownloader.LastDownloadResult.Success);
+            Assert.Equal(exe.Length, new FileInfo(Path.Combine(install, "NexusGuard.exe")).Length);
         }
     }
 
@@ -61,6 +89,7 @@ public class DownloadTests
     {
         using (TestSite.Serve(out string site))
         {
+            File.WriteAllText(Path.Combine(install, "patch.zip.size"), "1000000"); // left by an earlier patch
             InstallFullPatch();
             Assert.True(ZipDownloader.LastExtractionResult.Success);
             Assert.True(File.Exists(Path.Combine(install, "x64", "TVSR-Win64-Shipping.exe")));

@@ -32,7 +32,7 @@ public class SceneTests
         scene.Routes.ResetarHistorico();
         Click("back");
         Assert.False(Active("screen1"));
-        Assert.False(Active("screen2"));
+        Assert.True(Active("screen2"));
     }
 
     [Fact]

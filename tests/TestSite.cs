@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
@@ -38,6 +39,26 @@ static class TestSite
         site = NewFolder();
         Site.Make(site);
         return new StandInServer(site, PointAtFreePort());
+    }
+
+    /// <summary>A server that ignores Range: every GET gets the whole body with 200.</summary>
+    public static HttpListener ServeIgnoringRange(byte[] body)
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{PointAtFreePort()}/");
+        listener.Start();
+        Task.Run(() =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context = listener.GetContext();
+                context.Response.ContentLength64 = body.Length;
+                if (context.Request.HttpMethod != "HEAD")
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+        });
+        return listener;
     }
 
     public static void Run(IEnumerator routine)
