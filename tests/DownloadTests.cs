@@ -33,14 +33,13 @@ public class DownloadTests
         }
     }
 
-    byte[] LeaveHalfExe(string site, long size)
+    void LeaveHalfExe(string site, long size)
     {
         foreach (string file in Directory.GetFiles(NexusGuard(site, "")).Where(f => !f.EndsWith("NexusGuard.exe")))
             File.Copy(file, Path.Combine(install, Path.GetFileName(file)), true);
         File.Delete(Path.Combine(install, "NexusGuard.exe"));
         File.WriteAllBytes(Path.Combine(install, "NexusGuard.exe.temp"), Enumerable.Repeat((byte)'X', 1000).ToArray());
         File.WriteAllText(Path.Combine(install, "NexusGuard.exe.meta"), size.ToString());
-        return File.ReadAllBytes(NexusGuard(site, "NexusGuard.exe"));
     }
 
     [Fact]
@@ -50,7 +49,8 @@ public class DownloadTests
         byte[] exe;
         using (TestSite.Serve(out site))
         {
-            exe = LeaveHalfExe(site, new FileInfo(NexusGuard(site, "NexusGuard.exe")).Length);
+            exe = File.ReadAllBytes(NexusGuard(site, "NexusGuard.exe"));
+            LeaveHalfExe(site, exe.Length);
             TestSite.Run(NexusGuardDownloader.DownloadNexusGuard(install, bar, fileName, percent, speed, connection));
 
             byte[] got = File.ReadAllBytes(Path.Combine(install, "NexusGuard.exe"));
@@ -70,14 +70,14 @@ public class DownloadTests
     {
         using (TestSite.Serve(out string site))
         {
-            byte[] exe = LeaveHalfExe(site, 1000000);
+            LeaveHalfExe(site, 1000000);
             TestSite.Run(NexusGuardDownloader.DownloadNexusGuard(install, bar, fileName, percent, speed, connection));
             Assert.False(NexusGuardDownloader.LastDownloadResult.Success);
             Assert.Equal("Falha ao baixar NexusGuard.exe", fileName.text);
 
             TestSite.Run(NexusGuardDownloader.DownloadNexusGuard(install, bar, fileName, percent, speed, connection));
             Assert.True(NexusGuardDownloader.LastDownloadResult.Success);
-            Assert.Equal(exe.Length, new FileInfo(Path.Combine(install, "NexusGuard.exe")).Length);
+            Assert.Equal(new FileInfo(NexusGuard(site, "NexusGuard.exe")).Length, new FileInfo(Path.Combine(install, "NexusGuard.exe")).Length);
         }
     }
 
