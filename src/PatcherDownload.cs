@@ -72,9 +72,9 @@ public class PatcherDownload : MonoBehaviour
             if (!Directory.Exists(nexusGuardPath))
                 Directory.CreateDirectory(nexusGuardPath);
         }
-        catch (Exception retryEx)
+        catch (Exception ex)
         {
-            Debug.LogError("Erro ao criar diretórios: " + retryEx.Message);
+            Debug.LogError("Erro ao criar diretórios: " + ex.Message);
         }
     }
 
