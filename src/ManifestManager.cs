@@ -269,13 +269,12 @@ public static class ManifestManager
 
             while (!operation.isDone)
             {
-                float partialProgress = request.downloadProgress;
                 float downloadProgress = (float)(currentDownloadedBytes + request.downloadedBytes) / totalBytesToDownload;
                 progressBar.value = downloadProgress;
                 fileNameText.text = "Baixando " + Path.GetFileName(fileName);
                 progressPercentText.text = string.Format("{0:F1}%", downloadProgress * 100f);
 
-                float currentBytes = (float)request.downloadedBytes;
+                float currentBytes = request.downloadedBytes;
                 float bytesSinceLast = currentBytes - lastBytes;
                 float timeSinceLast = Time.time - lastTime;
                 if (timeSinceLast > 0.2f)
