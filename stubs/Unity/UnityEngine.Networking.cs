@@ -25,7 +25,6 @@ namespace UnityEngine.Networking
         readonly Dictionary<string, string> responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly CancellationTokenSource cancel = new CancellationTokenSource();
         long received;
-        long expected = -1;
         volatile bool done;
 
         public UnityWebRequest(string url) => this.url = url;
@@ -40,7 +39,6 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public long responseCode { get; private set; }
         public long downloadedBytes => Interlocked.Read(ref received);
-        public float downloadProgress => done ? 1f : expected > 0 ? (float)downloadedBytes / expected : 0f;
 
         public void SetRequestHeader(string name, string value) => requestHeaders[name] = value;
 
@@ -66,7 +64,6 @@ namespace UnityEngine.Networking
                     responseCode = (long)response.StatusCode;
                     foreach (var header in response.Headers.Concat(response.Content.Headers))
                         responseHeaders[header.Key] = string.Join(", ", header.Value);
-                    expected = response.Content.Headers.ContentLength ?? -1;
                     if (response.IsSuccessStatusCode && downloadHandler != null)
                     {
                         using (Stream body = await response.Content.ReadAsStreamAsync())
