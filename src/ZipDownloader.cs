@@ -197,7 +197,7 @@ public static class ZipDownloader
         catch { return false; }
     }
 
-    private static IEnumerator ExtractZipSafe(string zipPath, string target, Slider bar, TMP_Text fn, TMP_Text pp)
+    private static IEnumerator ExtractZipSafe(string zipPath, string target, Slider progressBar, TMP_Text fileNameText, TMP_Text progressPercentText)
     {
         yield return null;
 
@@ -223,9 +223,9 @@ public static class ZipDownloader
                 if (current % 15 == 0)
                 {
                     float p = (float)current / total;
-                    if (bar) bar.value = p;
-                    if (pp) pp.text = $"{p * 100:F1}%";
-                    if (fn) fn.text = $"Extraindo: {entry.Name}";
+                    if (progressBar) progressBar.value = p;
+                    if (progressPercentText) progressPercentText.text = $"{p * 100:F1}%";
+                    if (fileNameText) fileNameText.text = $"Extraindo: {entry.Name}";
                     yield return null;
                 }
             }
