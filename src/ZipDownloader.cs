@@ -110,7 +110,7 @@ public static class ZipDownloader
 
                 while (!op.isDone && www.result == UnityWebRequest.Result.InProgress)
                 {
-                    long current = downloaded + (long)www.downloadedBytes;
+                    long current = downloaded + www.downloadedBytes;
                     float progress = (float)current / totalSize;
 
                     if (progressBar) progressBar.value = progress;
